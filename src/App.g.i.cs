@@ -1,0 +1,200 @@
+#pragma warning disable CS1591
+
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace HuggingFaceDownloader {
+    
+    
+    /// <summary>
+    /// App
+    /// </summary>
+    public class App : System.Windows.Application {
+        
+        // Named mutex name — app allows only ONE instance.
+        private const string InstanceMutexName = @"Local\HuggingFaceDownloader_SingleInstance";
+        private const string ActivateEventName = @"HuggingFaceDownloader_Activate";
+        private Mutex? _instanceMutex;
+        private EventWaitHandle? _activateEvent;
+        
+        private bool _contentLoaded;
+        
+        /// <summary>
+        /// App constructor
+        /// </summary>
+        public App() {
+            this.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary() {Source = new System.Uri("/PresentationFramework.Aero2;component/themes/Aero2.NormalColor.xaml", System.UriKind.Relative)});
+            
+            this.DispatcherUnhandledException += (_, e) =>
+            {
+                HuggingFaceDownloader.Services.LogService.Error("Unhandled exception: " + e.Exception.Message, e.Exception);
+                try
+                {
+                    var path = System.IO.Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                        "HuggingFaceDownloader", "crash.log");
+                    System.IO.File.AppendAllText(path, $"\n===== {DateTime.Now:O} =====\n{e.Exception}\n");
+                }
+                catch { }
+                System.Windows.MessageBox.Show(
+                    HuggingFaceDownloader.Localization.LocalizationService.Instance.Format("Error.Prefix", e.Exception.Message + "\n\n" + e.Exception.StackTrace), 
+                    "Crash", MessageBoxButton.OK, MessageBoxImage.Error);
+                e.Handled = true;
+            };
+            
+            AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+            {
+                if (e.ExceptionObject is Exception ex)
+                    HuggingFaceDownloader.Services.LogService.Error("AppDomain exception: " + ex.Message, ex);
+            };
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            HuggingFaceDownloader.Localization.LocalizationService.Instance.SetLanguage(
+                HuggingFaceDownloader.Services.SettingsService.Load().Language);
+
+            _instanceMutex = new Mutex(true, InstanceMutexName, out bool isFirstInstance);
+            if (!isFirstInstance)
+            {
+                // Another copy is running: ask it to come to the front, then quit.
+                try
+                {
+                    using var signal = new EventWaitHandle(false, EventResetMode.AutoReset, ActivateEventName);
+                    signal.Set();
+                }
+                catch { }
+                Shutdown();
+                return;
+            }
+
+            _activateEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ActivateEventName);
+            ThreadPool.RegisterWaitForSingleObject(_activateEvent, (state, _) =>
+            {
+                var app = (App)state!;
+                app.Dispatcher.BeginInvoke(new Action(app.ActivateMainWindow));
+            }, this, -1, false);
+
+            base.OnStartup(e);
+
+            Task.Run(async () =>
+            {
+                await Task.Delay(TimeSpan.FromSeconds(5));
+                CleanupExtractionCache();
+            });
+        }
+
+        // Removes extraction folders of older builds that were not touched for a week.
+        private static void CleanupExtractionCache()
+        {
+            try
+            {
+                var cacheRoot = Path.Combine(Path.GetTempPath(), ".net", "HuggingFaceDownloader");
+                if (!Directory.Exists(cacheRoot))
+                    return;
+
+                var folders = new List<(string Dir, DateTime LastWrite)>();
+                foreach (var dir in Directory.GetDirectories(cacheRoot))
+                {
+                    try
+                    {
+                        var newest = new DirectoryInfo(dir).LastWriteTime;
+                        foreach (var file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                        {
+                            var written = File.GetLastWriteTime(file);
+                            if (written > newest)
+                                newest = written;
+                        }
+                        folders.Add((dir, newest));
+                    }
+                    catch { }
+                }
+
+                var cutoff = DateTime.Now.AddDays(-7);
+                foreach (var (dir, lastWrite) in folders)
+                {
+                    if (lastWrite >= cutoff || IsCacheDirInUse(dir))
+                        continue;
+                    try { Directory.Delete(dir, true); }
+                    catch { }
+                }
+            }
+            catch { }
+        }
+
+        // A folder is in use when any of its files cannot be opened exclusively.
+        private static bool IsCacheDirInUse(string dir)
+        {
+            try
+            {
+                foreach (var file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                {
+                    try
+                    {
+                        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) { }
+                    }
+                    catch (IOException)
+                    {
+                        return true;
+                    }
+                    catch { }
+                }
+            }
+            catch { }
+            return false;
+        }
+
+        private void ActivateMainWindow()
+        {
+            var window = MainWindow;
+            if (window == null)
+                return;
+
+            if (window.WindowState == WindowState.Minimized)
+                window.WindowState = WindowState.Normal;
+            window.Show();
+            window.Activate();
+            window.Topmost = true;
+            window.Topmost = false;
+            window.Focus();
+        }
+        
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
+            
+            #line 16 "..\..\..\App.xaml"
+            System.Uri resourceLocater = new System.Uri("/HuggingFaceDownloader;component/app.xaml", System.UriKind.Relative);
+            
+            #line default
+            #line hidden
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+        }
+        
+        /// <summary>
+        /// Application Entry Point.
+        /// </summary>
+        [System.STAThreadAttribute()]
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
+        public static void Main() {
+            HuggingFaceDownloader.App app = new HuggingFaceDownloader.App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+}
+
+#pragma warning restore CS1591

@@ -1,0 +1,17 @@
+using System.Runtime.CompilerServices;
+
+namespace HuggingFaceDownloader.Models
+{
+    /// <summary>
+    /// Order matters only if the values are stored as numbers; append new states at the end.
+    /// </summary>
+    public enum DownloadStatus
+    {
+        Pending,
+        Downloading,
+        Completed,
+        Error,
+        Cancelled,
+        Paused
+    }
+}
