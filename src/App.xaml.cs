@@ -13,15 +13,13 @@ namespace HuggingFaceDownloader {
     /// <summary>
     /// App
     /// </summary>
-    public class App : System.Windows.Application {
+    public partial class App : System.Windows.Application {
         
         // Named mutex name — app allows only ONE instance.
         private const string InstanceMutexName = @"Local\HuggingFaceDownloader_SingleInstance";
         private const string ActivateEventName = @"HuggingFaceDownloader_Activate";
         private Mutex? _instanceMutex;
         private EventWaitHandle? _activateEvent;
-        
-        private bool _contentLoaded;
         
         /// <summary>
         /// App constructor
@@ -161,38 +159,6 @@ namespace HuggingFaceDownloader {
             window.Topmost = true;
             window.Topmost = false;
             window.Focus();
-        }
-        
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            this.StartupUri = new System.Uri("MainWindow.xaml", System.UriKind.Relative);
-            
-            #line 16 "..\..\..\App.xaml"
-            System.Uri resourceLocater = new System.Uri("/HuggingFaceDownloader;component/app.xaml", System.UriKind.Relative);
-            
-            #line default
-            #line hidden
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-        
-        /// <summary>
-        /// Application Entry Point.
-        /// </summary>
-        [System.STAThreadAttribute()]
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
-        public static void Main() {
-            HuggingFaceDownloader.App app = new HuggingFaceDownloader.App();
-            app.InitializeComponent();
-            app.Run();
         }
     }
 }

@@ -11,30 +11,8 @@ namespace HuggingFaceDownloader {
     /// <summary>
     /// MainWindow
     /// </summary>
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+    public partial class MainWindow : System.Windows.Window {
         
-        
-        #line 95 "..\..\..\..\MainWindow.xaml"
-        internal System.Windows.Controls.Button RuBtn;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 101 "..\..\..\..\MainWindow.xaml"
-        internal System.Windows.Controls.Button EnBtn;
-        
-        #line default
-        #line hidden
-        
-        
-        #line 217 "..\..\..\..\MainWindow.xaml"
-        internal System.Windows.Controls.DataGrid FileGrid;
-        
-        #line default
-        #line hidden
-        
-        private bool _contentLoaded;
         
         /// <summary>
         /// MainWindow
@@ -104,6 +82,17 @@ namespace HuggingFaceDownloader {
             }
         }
 
+        // Nearest element of type T at or above the clicked element; content elements such as a
+        // Run have no visual parent, so the logical tree is walked for them.
+        private static T? FindParent<T>(DependencyObject? element) where T : DependencyObject
+        {
+            while (element != null && element is not T)
+                element = element is Visual or System.Windows.Media.Media3D.Visual3D
+                    ? VisualTreeHelper.GetParent(element)
+                    : LogicalTreeHelper.GetParent(element);
+            return element as T;
+        }
+
         private void Lang_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.Tag is string lang)
@@ -132,72 +121,6 @@ namespace HuggingFaceDownloader {
                 });
             }
             catch { }
-        }
-        
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
-        public void InitializeComponent() {
-            if (_contentLoaded) {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/HuggingFaceDownloader;component/mainwindow.xaml", System.UriKind.Relative);
-            
-            #line 1 "..\..\..\..\MainWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-            
-            #line default
-            #line hidden
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "10.0.13.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId)
-            {
-            case 1:
-            
-            #line 83 "..\..\..\..\MainWindow.xaml"
-            ((HuggingFaceDownloader.MainWindow)(target)).PreviewMouseDown += new System.Windows.Input.MouseButtonEventHandler(this.Window_PreviewMouseDown);
-            
-            #line default
-            #line hidden
-            return;
-            case 2:
-            this.RuBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 95 "..\..\..\..\MainWindow.xaml"
-            this.RuBtn.Click += new System.Windows.RoutedEventHandler(this.Lang_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 3:
-            this.EnBtn = ((System.Windows.Controls.Button)(target));
-            
-            #line 101 "..\..\..\..\MainWindow.xaml"
-            this.EnBtn.Click += new System.Windows.RoutedEventHandler(this.Lang_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 4:
-            
-            #line 109 "..\..\..\..\MainWindow.xaml"
-            ((System.Windows.Controls.TextBlock)(target)).MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(this.Telegram_Click);
-            
-            #line default
-            #line hidden
-            return;
-            case 5:
-            this.FileGrid = ((System.Windows.Controls.DataGrid)(target));
-            return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

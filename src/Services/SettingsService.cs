@@ -12,7 +12,7 @@ namespace HuggingFaceDownloader.Services
         /// Settings live under the per-user local app data folder; the window-layout file shares
         /// this folder.
         /// </summary>
-        private static readonly string SettingsDir = Path.Combine(
+        internal static readonly string SettingsDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "HuggingFaceDownloader"
         );
