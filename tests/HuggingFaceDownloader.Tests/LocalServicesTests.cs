@@ -128,11 +128,4 @@ public class LocalServicesTests
         file.IsSelected = true;
         Assert.Equal((1, "1.5 KB"), (changes, file.DisplaySize));
     }
-
-    /// <summary>Stands in for Windows DPAPI: reverses the bytes, so Unprotect undoes Protect.</summary>
-    private sealed class ReversingProtector : ISecretProtector
-    {
-        public byte[] Protect(byte[] data) => data.Reverse().ToArray();
-        public byte[] Unprotect(byte[] data) => data.Reverse().ToArray();
-    }
 }

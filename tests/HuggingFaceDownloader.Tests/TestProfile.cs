@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using HuggingFaceDownloader.Services;
 
 namespace HuggingFaceDownloader.Tests;
 
@@ -16,3 +17,10 @@ internal static class TestProfile
 /// <summary>Tests that change a process-wide singleton (language, write throttle) run alone.</summary>
 [CollectionDefinition("Serial", DisableParallelization = true)]
 public sealed class SerialCollection;
+
+/// <summary>Stands in for Windows DPAPI: reverses the bytes, so Unprotect undoes Protect.</summary>
+internal sealed class ReversingProtector : ISecretProtector
+{
+    public byte[] Protect(byte[] data) => data.Reverse().ToArray();
+    public byte[] Unprotect(byte[] data) => data.Reverse().ToArray();
+}
