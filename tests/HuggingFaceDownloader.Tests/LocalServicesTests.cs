@@ -56,6 +56,23 @@ public class LocalServicesTests
     }
 
     [Fact]
+    public void WindowPlaceIsKeptAndTheLogIsWrittenOnlyWhenOn()
+    {
+        WindowSettingsService.Save(new WindowSettings { Left = 10, Top = 20, Width = 800, Height = 600 });
+        var place = WindowSettingsService.Load();
+        Assert.Equal((10d, 20d, 800d, 600d), (place.Left, place.Top, place.Width, place.Height));
+
+        LogService.Warn("written while off");
+        LogService.LoggingEnabled = true;
+        try { LogService.Error("disk full", new IOException("boom")); }
+        finally { LogService.LoggingEnabled = false; }
+        var log = File.ReadAllText(Path.Combine(SettingsService.SettingsDir, "downloader.log"));
+        Assert.Contains("[ERROR] disk full", log);
+        Assert.Contains("boom", log);
+        Assert.DoesNotContain("written while off", log);
+    }
+
+    [Fact]
     public void HistoryKeepsEachAddedDownload()
     {
         var at = new DateTime(2026, 12, 1, 10, 30, 0);
