@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -63,8 +64,7 @@ public sealed class HuggingFaceAuthService : IDisposable
 
     private readonly string _endpoint = HuggingFaceApiClient.EndpointFromEnvironment();
     private readonly string _clientId = typeof(HuggingFaceAuthService).Assembly
-        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
-        .Cast<System.Reflection.AssemblyMetadataAttribute>()
+        .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "HfOAuthClientId")?.Value ?? "";
     private readonly HttpClient _http = new();
 
@@ -218,7 +218,7 @@ public sealed class HuggingFaceAuthService : IDisposable
         var request = new HttpRequestMessage(HttpMethod.Get, _endpoint + "/api/whoami-v2");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         using var response = await SendAsync(request, ct).ConfigureAwait(false);
-        if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        if (response.StatusCode == HttpStatusCode.Unauthorized)
             return null;
         if (!response.IsSuccessStatusCode)
             throw new AuthFlowException(AuthFailure.Failed, LocalizationService.Instance["Auth.Failed"]);
