@@ -66,6 +66,7 @@ namespace HuggingFaceDownloader {
                     signal.Set();
                 }
                 catch { }
+                StartupUri = null;
                 Shutdown();
                 return;
             }

@@ -60,7 +60,7 @@ public sealed class AuthFlowException(AuthFailure kind, string message, Exceptio
 /// </summary>
 public sealed class HuggingFaceAuthService : IDisposable
 {
-    private const string Scope = "openid profile read-repos";
+    private const string Scope = "openid profile read-repos gated-repos";
 
     private readonly string _endpoint = HuggingFaceApiClient.EndpointFromEnvironment();
     private readonly string _clientId = typeof(HuggingFaceAuthService).Assembly

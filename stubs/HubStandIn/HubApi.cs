@@ -80,7 +80,7 @@ public static class HubApi
             ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
-        if (gated && !hub.AcceptedTerms.ContainsKey(SignIn.RepoKey(kind, owner, repo)))
+        if (gated && (!hub.AcceptedTerms.ContainsKey(SignIn.RepoKey(kind, owner, repo)) || !hub.MayReadGated(ctx.Request)))
         {
             ctx.Response.StatusCode = StatusCodes.Status403Forbidden;
             return;

@@ -44,8 +44,8 @@ public sealed class HubState(IConfiguration config)
     public int TokenLifetime { get; } = config.GetValue("token-lifetime", 3600);
     public int CodeLifetime { get; } = config.GetValue("code-lifetime", 600);
 
-    /// <summary>Access tokens issued, with their expiry.</summary>
-    public ConcurrentDictionary<string, DateTimeOffset> AccessTokens { get; } = new();
+    /// <summary>Access tokens issued, with their expiry and the scope they were granted.</summary>
+    public ConcurrentDictionary<string, (DateTimeOffset Expires, string Scope)> AccessTokens { get; } = new();
 
     /// <summary>Gated repositories whose terms the user accepted.</summary>
     public ConcurrentDictionary<string, bool> AcceptedTerms { get; } = new();
@@ -54,12 +54,23 @@ public sealed class HubState(IConfiguration config)
 
     public bool IsSignedIn(HttpRequest request)
     {
-        var header = request.Headers.Authorization.ToString();
-        if (!header.StartsWith("Bearer ", StringComparison.Ordinal))
-            return false;
-        var token = header["Bearer ".Length..].Trim();
+        var token = BearerToken(request);
         return token == PastedToken && !string.IsNullOrEmpty(token)
-               || AccessTokens.TryGetValue(token, out var expires) && expires > DateTimeOffset.UtcNow;
+               || token != null && AccessTokens.TryGetValue(token, out var issued) && issued.Expires > DateTimeOffset.UtcNow;
+    }
+
+    /// <summary>A pasted token reads everything; an issued one reads gated repos only with the gated-repos scope.</summary>
+    public bool MayReadGated(HttpRequest request)
+    {
+        var token = BearerToken(request);
+        return token != null && (token == PastedToken
+               || AccessTokens.TryGetValue(token, out var issued) && issued.Scope.Split(' ').Contains("gated-repos"));
+    }
+
+    private static string? BearerToken(HttpRequest request)
+    {
+        var header = request.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ", StringComparison.Ordinal) ? header["Bearer ".Length..].Trim() : null;
     }
 
     /// <summary>Counts an API call; true when the calls of the last minute pass the limit.</summary>

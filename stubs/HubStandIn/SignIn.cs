@@ -9,11 +9,12 @@ namespace HubStandIn;
 
 public static class SignIn
 {
-    private sealed record AuthorizationCode(string ClientId, string RedirectUri, string Challenge);
+    private sealed record AuthorizationCode(string ClientId, string RedirectUri, string Challenge, string Scope);
 
-    private sealed class DeviceCode(string userCode, DateTimeOffset expires)
+    private sealed class DeviceCode(string userCode, string scope, DateTimeOffset expires)
     {
         public string UserCode { get; } = userCode;
+        public string Scope { get; } = scope;
         public DateTimeOffset Expires { get; } = expires;
         public string Status { get; set; } = "pending";
     }
@@ -23,24 +24,26 @@ public static class SignIn
     public static void Map(WebApplication app, HubState hub)
     {
         var codes = new ConcurrentDictionary<string, AuthorizationCode>();
-        var refreshTokens = new ConcurrentDictionary<string, bool>();
+        // Refresh tokens, with the scope that their new tokens get.
+        var refreshTokens = new ConcurrentDictionary<string, string>();
         var deviceCodes = new ConcurrentDictionary<string, DeviceCode>();
 
         // The user is signed in already: the code goes straight back to the redirect URI.
-        app.MapGet("/oauth/authorize", (string client_id, string redirect_uri, string state, string code_challenge, string? code_challenge_method) =>
+        app.MapGet("/oauth/authorize", (string client_id, string redirect_uri, string state, string code_challenge, string? code_challenge_method, string? scope) =>
         {
             if (code_challenge_method != "S256")
                 return Results.BadRequest();
             var code = NewSecret("code");
-            codes[code] = new AuthorizationCode(client_id, redirect_uri, code_challenge);
+            codes[code] = new AuthorizationCode(client_id, redirect_uri, code_challenge, scope ?? "");
             return Results.Redirect($"{redirect_uri}?code={code}&state={Uri.EscapeDataString(state)}");
         });
 
-        app.MapPost("/oauth/device", (HttpContext ctx) =>
+        app.MapPost("/oauth/device", async (HttpContext ctx) =>
         {
+            var form = await ctx.Request.ReadFormAsync();
             var deviceCode = NewSecret("device");
             var userCode = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 8);
-            deviceCodes[deviceCode] = new DeviceCode(userCode, DateTimeOffset.UtcNow.AddSeconds(hub.CodeLifetime));
+            deviceCodes[deviceCode] = new DeviceCode(userCode, form["scope"].ToString(), DateTimeOffset.UtcNow.AddSeconds(hub.CodeLifetime));
             var page = $"{ctx.Request.Scheme}://{ctx.Request.Host}/device";
             return Results.Json(new
             {
@@ -73,11 +76,11 @@ public static class SignIn
                         && code.ClientId == form["client_id"]
                         && code.RedirectUri == form["redirect_uri"]
                         && code.Challenge == Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))))
-                        return IssueTokens();
+                        return IssueTokens(code.Scope);
                     return Error("invalid_grant");
 
                 case "refresh_token":
-                    return refreshTokens.TryRemove(form["refresh_token"].ToString(), out _) ? IssueTokens() : Error("invalid_grant");
+                    return refreshTokens.TryRemove(form["refresh_token"].ToString(), out var scope) ? IssueTokens(scope) : Error("invalid_grant");
 
                 case "urn:ietf:params:oauth:grant-type:device_code":
                     if (!deviceCodes.TryGetValue(form["device_code"].ToString(), out var device))
@@ -88,7 +91,7 @@ public static class SignIn
                     {
                         case "approved":
                             device.Status = "used";
-                            return IssueTokens();
+                            return IssueTokens(device.Scope);
                         case "denied":
                             return Error("access_denied");
                         case "pending":
@@ -109,12 +112,12 @@ public static class SignIn
         app.MapGet("/{owner}/{repo}", (string owner, string repo) => AcceptTerms(hub, "models", owner, repo));
         app.MapGet("/datasets/{owner}/{repo}", (string owner, string repo) => AcceptTerms(hub, "datasets", owner, repo));
 
-        IResult IssueTokens()
+        IResult IssueTokens(string scope)
         {
             var access = NewSecret("hf_standin");
             var refresh = NewSecret("refresh");
-            hub.AccessTokens[access] = DateTimeOffset.UtcNow.AddSeconds(hub.TokenLifetime);
-            refreshTokens[refresh] = true;
+            hub.AccessTokens[access] = (DateTimeOffset.UtcNow.AddSeconds(hub.TokenLifetime), scope);
+            refreshTokens[refresh] = scope;
             return Results.Json(new { access_token = access, refresh_token = refresh, token_type = "bearer", expires_in = hub.TokenLifetime });
         }
     }

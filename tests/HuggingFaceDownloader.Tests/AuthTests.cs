@@ -140,8 +140,11 @@ public class AuthTests
     [Fact]
     public async Task TermsAcceptedOn403RetryTheFileAndRefusedTermsEndItInError()
     {
-        await using var hub = await StandIn.StartAsync("--pasted-token", "hf_pasted");
-        _store.Save(new AuthToken("hf_pasted", null!, 0, "alice"));
+        // A browser sign-in's token, which reads a gated repo only with the gated-repos scope;
+        // it outlives a day, so the start does not refresh it.
+        await using var hub = await StandIn.StartAsync("--user", "alice", "--token-lifetime", "172800");
+        using (var signIn = hub.Create(() => new HuggingFaceAuthService()))
+            _store.Save((await BrowserLogin(signIn))!);
         var seen = new List<(string?, string?)>();
         var prompt = new Prompt();
         var (api, _, service, _) = await WireAsync(hub, prompt);
