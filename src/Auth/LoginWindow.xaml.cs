@@ -169,8 +169,7 @@ namespace HuggingFaceDownloader.Auth
             SetStatus(LocalizationService.Instance["Login.Status.CheckToken"]);
             try
             {
-                // A null name means the token was rejected; only AuthFlowException is caught, so
-                // any other error escapes this async void handler.
+                // A null name means the token was rejected.
                 var name = await _auth.GetUserNameAsync(token);
                 if (name == null)
                 {
@@ -186,6 +185,12 @@ namespace HuggingFaceDownloader.Auth
             catch (AuthFlowException ex)
             {
                 SetStatus(ex.Message, error: true);
+                UseTokenBtn.IsEnabled = true;
+            }
+            catch (Exception ex)
+            {
+                LogService.Error("Token check failed", ex);
+                SetStatus(LocalizationService.Instance["Login.Status.LoginFailed"], error: true);
                 UseTokenBtn.IsEnabled = true;
             }
         }

@@ -223,7 +223,18 @@ public class DownloadService : IDisposable
         AllCompleted += onAll;
         DownloadCancelled += onCancel;
 
-        Enqueue(items);
+        // With nothing queued and nothing running no event follows, so the call ends here:
+        // cancelled after disposal, else completed.
+        if (Enqueue(items).Queued == 0)
+        {
+            bool idle;
+            lock (_sync)
+            {
+                idle = _running == 0 && _queue.IsEmpty;
+            }
+            if (_disposed) onCancel();
+            else if (idle) onAll();
+        }
         await tcs.Task;
     }
 
@@ -334,13 +345,15 @@ public class DownloadService : IDisposable
     private void StartWatchdog()
     {
         // Restarting resets all stall counters and watchdog pauses, so leftovers from an earlier
-        // session cannot trigger a resume or a pause.
+        // session cannot trigger a resume or a pause. Transfers the watchdog paused are resumed
+        // first, unless everything is paused, or they would stay paused.
         _watchdogStopped = false;
         _watchdogItemLastBytes.Clear();
         foreach (var key in _watchdogItemStallTicks.Keys)
             _watchdogItemStallTicks.TryRemove(key, out _);
         _watchdogResumeCount = 0;
         _watchdogPaused = false;
+        if (!_pausedAll) WatchdogResume();
         foreach (var key in _watchdogPausedItems.Keys)
             _watchdogPausedItems.TryRemove(key, out _);
         _watchdog?.Dispose();
@@ -421,6 +434,8 @@ public class DownloadService : IDisposable
             if (_userPausedItems.ContainsKey(item) || IsItemPaused(item)) continue;
 
             _watchdogPausedItems[item] = 0;
+            // The stall count starts afresh, so a resumed transfer is given three ticks again.
+            _watchdogItemStallTicks.TryRemove(item, out _);
             _itemPausedMap[item] = true;
             item.SpeedBytesPerSecond = 0;
             item.EstimatedTimeRemaining = TimeSpan.Zero;

@@ -124,6 +124,21 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task DownloadAsyncWithNothingToQueueCompletesOrEndsCancelledAfterDispose()
+    {
+        await using var hub = await StandIn.StartAsync();
+        using var api = hub.NewApi();
+        var service = new DownloadService(api);
+
+        await service.DownloadAsync([], CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+
+        service.Dispose();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => service.DownloadAsync([new DownloadItem { DestinationPath = Path.Combine(_destination, "a.bin") }], CancellationToken.None)
+                .WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    [Fact]
     public async Task QueueMovesRemovesAndClearsWaitingFiles()
     {
         await using var hub = await StandIn.StartAsync("--slow", "20000");
@@ -151,5 +166,49 @@ public class DownloadTests
         service.ClearQueue();
         Assert.Equal((0, 0, 0L), (service.GetQueueItems().Count, service.QueueCount, service.QueueTotalSize));
         service.CancelAll();
+    }
+}
+
+/// <summary>
+/// The stall watchdog of job 5. A write rate of about 100 bytes/s holds every transfer before its
+/// first bytes, so the throttle's process-wide setting keeps these tests in the serial group.
+/// </summary>
+[Collection("Serial")]
+public class WatchdogTests
+{
+    private readonly string _destination = Directory.CreateTempSubdirectory("dest-").FullName;
+
+    [Fact]
+    public async Task StalledTransfersAreResumedWithAFreshCountAndWhenFilesAreAdded()
+    {
+        await using var hub = await StandIn.StartAsync();
+        foreach (var name in new[] { "a", "b", "c" })
+            hub.AddFile($"alice/tiny/{name}.bin", 200_000);
+        using var api = hub.NewApi();
+        using var service = new DownloadService(api, 3);
+        var items = await StandIn.ItemsAsync(api, _destination, "alice", "tiny", "a.bin", "b.bin", "c.bin");
+        try
+        {
+            IoThrottle.Instance.Configure(true, 100, 0.0001);
+            service.Enqueue(items[..2]);
+            bool Paused() => items[..2].All(service.IsItemPaused);
+
+            // Paused after three ticks without bytes, resumed after the recovery window.
+            await StandIn.WaitUntil(Paused, 15);
+            await StandIn.WaitUntil(() => !Paused(), 15);
+            var resumed = DateTime.UtcNow;
+            // A resumed transfer gets three fresh ticks before it counts as stalled again.
+            await StandIn.WaitUntil(Paused, 15);
+            Assert.True(DateTime.UtcNow - resumed > TimeSpan.FromSeconds(3), $"paused again after {DateTime.UtcNow - resumed}");
+
+            // Adding a file restarts the watchdog, which resumes the transfers it paused.
+            service.Enqueue(items[2..]);
+            await StandIn.WaitUntil(() => !Paused(), 2);
+        }
+        finally
+        {
+            service.CancelAll();
+            IoThrottle.Instance.Configure(false, 100, 0);
+        }
     }
 }
