@@ -1,19 +1,16 @@
-#pragma warning disable CS1591
-
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using HuggingFaceDownloader.Localization;
+using HuggingFaceDownloader.Services;
 
 namespace HuggingFaceDownloader {
     
     
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : System.Windows.Application {
+    public partial class App : Application {
         
         // Named mutex name — app allows only ONE instance.
         private const string InstanceMutexName = @"Local\HuggingFaceDownloader_SingleInstance";
@@ -21,25 +18,22 @@ namespace HuggingFaceDownloader {
         private Mutex? _instanceMutex;
         private EventWaitHandle? _activateEvent;
         
-        /// <summary>
-        /// App constructor
-        /// </summary>
         public App() {
-            this.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary() {Source = new System.Uri("/PresentationFramework.Aero2;component/themes/Aero2.NormalColor.xaml", System.UriKind.Relative)});
+            this.Resources.MergedDictionaries.Add(new ResourceDictionary {Source = new Uri("/PresentationFramework.Aero2;component/themes/Aero2.NormalColor.xaml", UriKind.Relative)});
             
             this.DispatcherUnhandledException += (_, e) =>
             {
-                HuggingFaceDownloader.Services.LogService.Error("Unhandled exception: " + e.Exception.Message, e.Exception);
+                LogService.Error("Unhandled exception: " + e.Exception.Message, e.Exception);
                 try
                 {
-                    var path = System.IO.Path.Combine(
+                    var path = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                         "HuggingFaceDownloader", "crash.log");
-                    System.IO.File.AppendAllText(path, $"\n===== {DateTime.Now:O} =====\n{e.Exception}\n");
+                    File.AppendAllText(path, $"\n===== {DateTime.Now:O} =====\n{e.Exception}\n");
                 }
                 catch { }
-                System.Windows.MessageBox.Show(
-                    HuggingFaceDownloader.Localization.LocalizationService.Instance.Format("Error.Prefix", e.Exception.Message + "\n\n" + e.Exception.StackTrace), 
+                MessageBox.Show(
+                    LocalizationService.Instance.Format("Error.Prefix", e.Exception.Message + "\n\n" + e.Exception.StackTrace), 
                     "Crash", MessageBoxButton.OK, MessageBoxImage.Error);
                 e.Handled = true;
             };
@@ -47,14 +41,13 @@ namespace HuggingFaceDownloader {
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
             {
                 if (e.ExceptionObject is Exception ex)
-                    HuggingFaceDownloader.Services.LogService.Error("AppDomain exception: " + ex.Message, ex);
+                    LogService.Error("AppDomain exception: " + ex.Message, ex);
             };
         }
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            HuggingFaceDownloader.Localization.LocalizationService.Instance.SetLanguage(
-                HuggingFaceDownloader.Services.SettingsService.Load().Language);
+            LocalizationService.Instance.SetLanguage(SettingsService.Load().Language);
 
             _instanceMutex = new Mutex(true, InstanceMutexName, out bool isFirstInstance);
             if (!isFirstInstance)
@@ -163,5 +156,3 @@ namespace HuggingFaceDownloader {
         }
     }
 }
-
-#pragma warning restore CS1591

@@ -1,27 +1,23 @@
-#pragma warning disable CS1591
-
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
+using HuggingFaceDownloader.Infrastructure;
+using HuggingFaceDownloader.Localization;
+using HuggingFaceDownloader.ViewModels;
 
 namespace HuggingFaceDownloader {
     
     
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : System.Windows.Window {
+    public partial class MainWindow : Window {
         
         
-        /// <summary>
-        /// MainWindow
-        /// </summary>
         public MainWindow() {
             this.InitializeComponent();
-            this.Title = "Hugging Face Downloader v" + HuggingFaceDownloader.Infrastructure.AppInfo.Version;
+            this.Title = "Hugging Face Downloader v" + AppInfo.Version;
             UpdateLangButtons();
-            HuggingFaceDownloader.Infrastructure.WindowClampBehavior.Attach(this);
+            WindowClampBehavior.Attach(this);
             // Click anywhere on a file row (outside the checkbox) toggles its selection.
             FileGrid.PreviewMouseLeftButtonDown += FileGrid_PreviewClick;
 
@@ -30,7 +26,7 @@ namespace HuggingFaceDownloader {
                 if (e.EditAction == DataGridEditAction.Commit)
                     Dispatcher.BeginInvoke(() =>
                     {
-                        if (DataContext is HuggingFaceDownloader.ViewModels.MainViewModel vm)
+                        if (DataContext is MainViewModel vm)
                             vm.OnFileSelectionChanged();
                     });
             };
@@ -54,7 +50,7 @@ namespace HuggingFaceDownloader {
         }
 
         // Click on empty area → remove focus from any textbox/combo
-        private void Window_PreviewMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             // Window-level event: e.Source is this Window, not the clicked element.
             var src = e.OriginalSource as DependencyObject;
@@ -64,18 +60,18 @@ namespace HuggingFaceDownloader {
                 var parent = FindParent<TextBox>(src);
                 var parent2 = FindParent<ComboBox>(src);
                 if (parent == null && parent2 == null)
-                    System.Windows.Input.Keyboard.ClearFocus();
+                    Keyboard.ClearFocus();
             }
         }
 
         // Click anywhere on a file row (name/size/inner-border included) toggles selection.
-        private void FileGrid_PreviewClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void FileGrid_PreviewClick(object sender, MouseButtonEventArgs e)
         {
             var src = e.OriginalSource as DependencyObject;
             if (FindParent<CheckBox>(src) != null) return; // the checkbox itself toggles itself
 
             var row = FindParent<DataGridRow>(src);
-            if (row?.Item is HuggingFaceDownloader.ViewModels.FileItemViewModel item)
+            if (row?.Item is FileItemViewModel item)
             {
                 item.IsSelected = !item.IsSelected;
                 e.Handled = true; // don't let DataGrid's own selection logic fight it
@@ -97,7 +93,7 @@ namespace HuggingFaceDownloader {
         {
             if (sender is Button btn && btn.Tag is string lang)
             {
-                if (DataContext is HuggingFaceDownloader.ViewModels.MainViewModel vm)
+                if (DataContext is MainViewModel vm)
                     vm.SetLanguage(lang);
                 UpdateLangButtons();
             }
@@ -105,12 +101,12 @@ namespace HuggingFaceDownloader {
 
         private void UpdateLangButtons()
         {
-            var lang = HuggingFaceDownloader.Localization.LocalizationService.Instance.Language;
+            var lang = LocalizationService.Instance.Language;
             RuBtn.BorderBrush = (Brush)new BrushConverter().ConvertFromString(lang == "ru" ? "#9678BE" : "#3F3F46")!;
             EnBtn.BorderBrush = (Brush)new BrushConverter().ConvertFromString(lang != "ru" ? "#9678BE" : "#3F3F46")!;
         }
 
-        private void Telegram_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Telegram_Click(object sender, MouseButtonEventArgs e)
         {
             try
             {
@@ -124,5 +120,3 @@ namespace HuggingFaceDownloader {
         }
     }
 }
-
-#pragma warning restore CS1591

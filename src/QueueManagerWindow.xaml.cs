@@ -2,7 +2,8 @@ using HuggingFaceDownloader.Infrastructure;
 using HuggingFaceDownloader.Localization;
 using HuggingFaceDownloader.Models;
 using HuggingFaceDownloader.ViewModels;
-using HuggingFaceDownloader.History;using System.ComponentModel;
+using HuggingFaceDownloader.History;
+using System.ComponentModel;
 using System.Windows;
 
 namespace HuggingFaceDownloader;
@@ -28,7 +29,7 @@ public partial class QueueManagerWindow : Window
         DeleteBtn.Click += (_, _) => Delete();
         ClearBtn.Click += (_, _) =>
         {
-            if (!new ConfirmDialog(Localization.LocalizationService.Instance["Dialog.ClearQueue"], Localization.LocalizationService.Instance["Dialog.ClearQueueTitle"], Localization.LocalizationService.Instance["Btn.Clear"]) { Owner = this }.ShowDialog().GetValueOrDefault()) return;
+            if (!new ConfirmDialog(LocalizationService.Instance["Dialog.ClearQueue"], LocalizationService.Instance["Dialog.ClearQueueTitle"], LocalizationService.Instance["Btn.Clear"]) { Owner = this }.ShowDialog().GetValueOrDefault()) return;
             _vm?.ClearQueue();
             RefreshList();
         };
@@ -37,10 +38,10 @@ public partial class QueueManagerWindow : Window
         // while this window is open — Title and the
         // "N files in queue" subtitle re-translate on the spot.
         _locHandler = (_, e) => { if (e.PropertyName == "Item[]") RefreshList(); };
-        Localization.LocalizationService.Instance.PropertyChanged += _locHandler;
+        LocalizationService.Instance.PropertyChanged += _locHandler;
         // Detaches the handler when the window closes; the LocalizationService singleton would
         // otherwise keep this closed window alive and keep calling RefreshList on it.
-        Closed += (_, _) => Localization.LocalizationService.Instance.PropertyChanged -= _locHandler!;
+        Closed += (_, _) => LocalizationService.Instance.PropertyChanged -= _locHandler!;
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -67,7 +68,7 @@ public partial class QueueManagerWindow : Window
     private void Delete()
     {
         if (_vm is null) return;
-        if (!new ConfirmDialog(Localization.LocalizationService.Instance["Dialog.DeleteQueueItem"], Localization.LocalizationService.Instance["Dialog.DeleteQueueItemTitle"], Localization.LocalizationService.Instance["Btn.Delete"]) { Owner = this }.ShowDialog().GetValueOrDefault()) return;
+        if (!new ConfirmDialog(LocalizationService.Instance["Dialog.DeleteQueueItem"], LocalizationService.Instance["Dialog.DeleteQueueItemTitle"], LocalizationService.Instance["Btn.Delete"]) { Owner = this }.ShowDialog().GetValueOrDefault()) return;
         var idx = QueueList.SelectedIndex;
         ApplySelection();
         _vm.DeleteFromQueue();

@@ -51,7 +51,7 @@ namespace HuggingFaceDownloader.Auth
             // Only https URLs are launched, so the shell is never handed a file path or other
             // scheme.
             if (string.IsNullOrWhiteSpace(url) ||
-                !url.StartsWith("https://", System.StringComparison.OrdinalIgnoreCase))
+                !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

@@ -31,5 +31,5 @@ public sealed class WpfAuthPrompt : IAuthPrompt
     /// await it without blocking the dispatcher.
     /// </summary>
     private static Task<T> OnUi<T>(Func<T> func) =>
-        System.Windows.Application.Current.Dispatcher.InvokeAsync(func).Task;
+        Application.Current.Dispatcher.InvokeAsync(func).Task;
 }

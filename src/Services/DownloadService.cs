@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using HuggingFaceDownloader.Infrastructure;
 using HuggingFaceDownloader.Localization;
 using HuggingFaceDownloader.Models;

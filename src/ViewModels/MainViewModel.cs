@@ -1029,8 +1029,8 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
             var qw = new QueueManagerWindow { DataContext = this };
             // An owner is set only when the main window is loaded; assigning an unshown window as
             // owner throws.
-            if (System.Windows.Application.Current?.MainWindow is { IsLoaded: true })
-                qw.Owner = System.Windows.Application.Current.MainWindow;
+            if (Application.Current?.MainWindow is { IsLoaded: true })
+                qw.Owner = Application.Current.MainWindow;
             qw.ShowDialog();
         }
         catch (Exception ex)
@@ -1056,15 +1056,15 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
                 return;
             }
 
-            _historyWindow = new HuggingFaceDownloader.History.HistoryWindow();
-            if (System.Windows.Application.Current?.MainWindow is { IsLoaded: true })
-                _historyWindow.Owner = System.Windows.Application.Current.MainWindow;
+            _historyWindow = new HistoryWindow();
+            if (Application.Current?.MainWindow is { IsLoaded: true })
+                _historyWindow.Owner = Application.Current.MainWindow;
             _historyWindow.Closed += (_, _) =>
             {
                 _historyWindow = null;
                 // Main window focus is restored when history closes, and the handle is cleared so
                 // the next call creates a fresh window.
-                System.Windows.Application.Current?.MainWindow?.Activate();
+                Application.Current?.MainWindow?.Activate();
             };
             _historyWindow.Show();
         }
@@ -1075,7 +1075,7 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
     }
 
     // Open history window, or null.
-    private HuggingFaceDownloader.History.HistoryWindow? _historyWindow;
+    private HistoryWindow? _historyWindow;
 
     /// <summary>Selects or deselects every filtered file (Select all / Deselect all).</summary>
     private void SetAllFiles(bool selected)
