@@ -36,14 +36,14 @@ namespace HuggingFaceDownloader {
             {
                 Left = ws.Left; Top = ws.Top; Width = ws.Width; Height = ws.Height;
             }
-            var _bounds = Rect.Empty;
-            SizeChanged += (_, _) => { if (WindowState != WindowState.Maximized) _bounds = new Rect(Left, Top, Width, Height); };
-            LocationChanged += (_, _) => { if (WindowState != WindowState.Maximized) _bounds = new Rect(Left, Top, Width, Height); };
+            var bounds = Rect.Empty;
+            SizeChanged += (_, _) => { if (WindowState != WindowState.Maximized) bounds = new Rect(Left, Top, Width, Height); };
+            LocationChanged += (_, _) => { if (WindowState != WindowState.Maximized) bounds = new Rect(Left, Top, Width, Height); };
             Closed += (_, _) =>
             {
                 Services.WindowSettingsService.Save(new Models.WindowSettings
                 {
-                    Left = _bounds.Left, Top = _bounds.Top, Width = _bounds.Width, Height = _bounds.Height, IsMaximized = false
+                    Left = bounds.Left, Top = bounds.Top, Width = bounds.Width, Height = bounds.Height, IsMaximized = false
                 });
                 if (DataContext is IDisposable d) d.Dispose();
             };
@@ -57,9 +57,9 @@ namespace HuggingFaceDownloader {
             // If the click landed inside some Window, and wasn't inside a textbox/combo - clear focus
             if (FindParent<Window>(src) != null)
             {
-                var parent = FindParent<TextBox>(src);
-                var parent2 = FindParent<ComboBox>(src);
-                if (parent == null && parent2 == null)
+                var textBox = FindParent<TextBox>(src);
+                var comboBox = FindParent<ComboBox>(src);
+                if (textBox == null && comboBox == null)
                     Keyboard.ClearFocus();
             }
         }

@@ -559,16 +559,9 @@ public class DownloadService : IDisposable
             // and leave the item permanently stuck in a spinning transfer skeleton.
             // DownloadItemAsync already records expected failures; only synthesise a
             // terminal Error for anything that escaped it.
-            var finalStatus = item.Status;
-            bool ownTerminalStatus;
             // An item already Completed or Cancelled keeps that status; only an unfinished one is
             // forced to Error.
-            if (finalStatus == DownloadStatus.Completed || finalStatus == DownloadStatus.Cancelled)
-                ownTerminalStatus = true;
-            else
-                ownTerminalStatus = false;
-
-            if (!ownTerminalStatus)
+            if (item.Status != DownloadStatus.Completed && item.Status != DownloadStatus.Cancelled)
             {
                 item.Status = DownloadStatus.Error;
                 item.ErrorMessage = ex.Message;
@@ -729,7 +722,7 @@ public class DownloadService : IDisposable
                     if (item.AttemptCount < 100 && item.RetryCount < 8 && IsRetryable(error))
                     {
                         item.RetryCount++;
-                        LogService.Warn($"Retry {item.RetryCount}/{8} (attempt {item.AttemptCount}/{100}) for {item.FileName}: {error.Message}");
+                        LogService.Warn($"Retry {item.RetryCount}/8 (attempt {item.AttemptCount}/100) for {item.FileName}: {error.Message}");
                         try
                         {
                             // Linear backoff capped at 15 s: 2 s, 4 s, 6 s ... 14 s, then 15 s on

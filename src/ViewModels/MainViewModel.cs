@@ -903,7 +903,7 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
             long completedBytes = _completedBytesForProgress;
             int failed = Math.Max(Volatile.Read(ref _failedCount), missing);
 
-            string secsStr = Formatters.FormatDuration(duration);
+            string durationText = Formatters.FormatDuration(duration);
 
             if (failed > 0)
             {
@@ -911,7 +911,7 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
                 // shown.
                 if (!IsStatusError)
                 {
-                    StatusMessage = LocalizationService.Instance.Format("Status.Failed", Formatters.FormatSize(completedBytes), secsStr, failed);
+                    StatusMessage = LocalizationService.Instance.Format("Status.Failed", Formatters.FormatSize(completedBytes), durationText, failed);
                     StatusMessageColor = "#E5C07B";
                 }
                 // Final progress reflects the bytes that actually completed.
@@ -1113,9 +1113,7 @@ public partial class MainViewModel : NotifyPropertyChanged, IDisposable
             // duplicates.
             if (!ActiveDownloads.Any(a => a.Item == item))
             {
-                var ad = new ActiveDownloadViewModel { Item = item };
-
-                ActiveDownloads.Add(ad);
+                ActiveDownloads.Add(new ActiveDownloadViewModel { Item = item });
             }
         }
 
